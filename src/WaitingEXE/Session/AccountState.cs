@@ -1,0 +1,9 @@
+namespace WaitingEXE.Session
+{
+	public enum AccountState
+	{
+		NotConnected,
+		Expired,
+		Available
+	}
+}
