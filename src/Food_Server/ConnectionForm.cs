@@ -21,6 +21,11 @@ namespace Food_Server
         public static string CellNumber;
         public static string identifier2;
 
+        public ConnectionForm()
+        {
+            InitializeComponent();
+        }
+
         protected void MySqlConnection()
         {
             // Replaces the connection built from the default account in the field initializer with

@@ -46,7 +46,7 @@ namespace Food_Server
         // 네트워크 체크용
         private System.Windows.Forms.Timer networkCheckTimer;
         private bool isOfflineMode = false;
-        private string targetIP = "168.126.63.1";
+        private string targetIP = ConfigHelper.ReadValue("NETWORK", "TargetIP", "168.126.63.1");
         private readonly int networkCheckInterval = 10000; // 10초
         #endregion
 
@@ -248,6 +248,9 @@ namespace Food_Server
             this.Text = "선불카드 잔액조회";
             this.Load += new EventHandler(PrepaidAccountBalance_Load);
             this.KeyDown += new KeyEventHandler(PrepaidAccountBalance_KeyDown);
+            this.contextMenuStrip = new ContextMenuStrip();
+            this.contextMenuStrip.Items.Add("환경설정", null, MenuItemSettings_Click);
+            this.ContextMenuStrip = this.contextMenuStrip;
             this.ResumeLayout(false);
         }
 
@@ -753,7 +756,7 @@ namespace Food_Server
         }
 
         /// <summary>지정된 리더기 타입에 맞는 원본을 카드번호(10자리)로 변환.</summary>
-        private string NormalizeCardInputForReader(string raw, string readerType)
+        internal static string NormalizeCardInputForReader(string raw, string readerType)
         {
             if (string.IsNullOrEmpty(raw)) return raw;
 
@@ -1327,6 +1330,7 @@ namespace Food_Server
                     {
                         serialPort.Dispose();
                     }
+                    StopMealReaders();
                 }
             }
             catch (Exception ex)

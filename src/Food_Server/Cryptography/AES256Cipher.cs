@@ -89,8 +89,8 @@ namespace Food_Server.Cryptography
                         {
                             using (StreamReader streamReader = new StreamReader(cryptoStream))
                             {
-                                // 복호화 수행 스트림 데이터 읽기
-                                Result = streamReader.ReadToEnd();
+                                // 복호화 수행 스트림 데이터 읽기 (PaddingMode.Zeros 로 채운 0 제거)
+                                Result = streamReader.ReadToEnd().TrimEnd('\0');
                             }
                         }
                     }
