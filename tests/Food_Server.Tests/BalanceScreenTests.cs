@@ -1,4 +1,7 @@
 using System.Data;
+using System.IO;
+using System.Linq;
+using WaitingEXE.SQLData;
 using System.Drawing;
 using System.IO.Ports;
 using System.Windows.Forms;
@@ -12,6 +15,9 @@ namespace Food_Server.Tests
         {
             T.ResetDb();
             T.SignIn(2);
+            T.Config("/nonexistent/reader");
+            for (int i = 0; i < 35; i++)
+                T.Sql("INSERT INTO foodsales (code, membercard, usedtime, mealtype) VALUES ('AG001', '0000000001', NOW() - INTERVAL @p0 HOUR, '점심')", i);
         }
 
         [Fact]
@@ -34,8 +40,117 @@ namespace Food_Server.Tests
                 Assert.Equal("선불", T.Text(form, "lblCardTypeValue"));
                 Assert.Equal("12,000원", T.Text(form, "lblUsedValue"));
                 Assert.Contains("08:30", T.Text(form, "lblLastUsedValue"));
+                Assert.Equal(30, ((DataGridView)T.Get(form, "dgvHistory")).Rows.Count);
+
+                T.Config(reader.Path, "HEX");
+                reader.Scan(port, "00:A1:B2:C3\n");
+                Assert.True(T.Pump(() => T.Text(form, "lblMemberNameValue") == "정헥스"));
+                Assert.Equal("0010597059", T.Text(form, "lblCardNumberValue"));
+                Assert.Null(((DataGridView)T.Get(form, "dgvHistory")).DataSource);
                 form.Close();
+                Assert.False(port.IsOpen);
             }
+        }
+    
+        [Fact]
+        public void HexReaderKeepsShortLinesAndTheLastEightDigits()
+        {
+            Assert.Equal("ABC", T.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "ABC", "hex"));
+            Assert.Equal("4294967295", T.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "12 FF FF FF FF", "hex"));
+            Assert.Equal("12 FF", T.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "12 FF", "DEFAULT"));
+        }
+
+        [Fact]
+        public void BalanceColourBands()
+        {
+            var form = T.Screen();
+            T.Scan(form, "0000000003");
+            Assert.Equal("0원", T.Text(form, "lblBalanceValue"));
+            Assert.Equal(Color.Red, ((Label)T.Get(form, "lblBalanceValue")).ForeColor);
+            T.Sql("UPDATE authcard SET accountbalance = 9999 WHERE membercard = '0000000001'");
+            T.Scan(form, "0000000001");
+            Assert.Equal(Color.Orange, ((Label)T.Get(form, "lblBalanceValue")).ForeColor);
+            T.Scan(form, "0010597059");
+            Assert.Equal("10,000원", T.Text(form, "lblBalanceValue"));
+            Assert.Equal(Color.Yellow, ((Label)T.Get(form, "lblBalanceValue")).ForeColor);
+            form.Close();
+        }
+
+        [Fact]
+        public void CardsWithoutABalance()
+        {
+            var form = T.Scan(T.Screen(), "9999999999");
+            Assert.StartsWith("[미등록]", T.Text(form, "lblStatus"));
+            Assert.Equal("9999999999", T.Text(form, "lblCardNumberValue"));
+            Assert.Equal("", T.Text(form, "lblMemberNameValue"));
+
+            T.Scan(form, "0000000004");
+            Assert.Equal("조회불가", T.Text(form, "lblBalanceValue"));
+            Assert.StartsWith("[오류] authcard", T.Text(form, "lblStatus"));
+
+            T.Scan(form, "0000000002");
+            Assert.Equal("후불", T.Text(form, "lblBalanceValue"));
+            Assert.Equal("후불", T.Text(form, "lblCardTypeValue"));
+            Assert.StartsWith("[조회완료] 후불카드 - 이후불", T.Text(form, "lblStatus"));
+            form.Close();
+        }
+
+        [Fact]
+        public void SameCardWithinThreeSecondsIsIgnoredAndDetailsClearAfterTen()
+        {
+            var form = T.Scan(T.Scan(T.Screen(), "0000000001"), "0000000001");
+            Assert.StartsWith("[중복방지]", T.Text(form, "lblStatus"));
+            Assert.True(T.Pump(() => T.Text(form, "lblStatus").StartsWith("[처리완료]"), 4000));
+            Assert.Equal("김선불", T.Text(form, "lblMemberNameValue"));
+            T.Scan(form, "0000000001");
+            Assert.StartsWith("[조회완료]", T.Text(form, "lblStatus"));
+            Assert.True(T.Pump(() => T.Text(form, "lblCardNumberValue") == "", 11000));
+            Assert.Equal("카드를 리더기에 스캔해주세요...", T.Text(form, "lblStatus"));
+            form.Close();
+        }
+
+        [Fact]
+        public void OfflineScreenWarnsAndIgnoresScansUntilTheTargetAnswers()
+        {
+            T.Config("/nonexistent/reader", targetIP: "fe80::1%999");
+            var form = T.Screen();
+            T.Call(form, "NetworkCheckTimer_Tick", null, null);
+            Assert.True(T.Pump(() => T.Text(form, "lblStatus") == "인터넷상태가 불안정합니다. 조회불가"));
+            Assert.True(((Label)T.Get(form, "lblNetworkWarning")).Visible);
+            T.Scan(form, "0000000001");
+            Assert.Equal("", T.Text(form, "lblCardNumberValue"));
+
+            typeof(PrepaidAccountBalance).GetField("targetIP", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, "127.0.0.1");
+            T.Call(form, "CheckNetworkStatus");
+            Assert.True(T.Pump(() => T.Text(form, "lblStatus") == "카드를 리더기에 스캔해주세요..."));
+            Assert.False(((Label)T.Get(form, "lblNetworkWarning")).Visible);
+            form.Close();
+        }
+
+        [Fact]
+        public void UpdateOnStartRunsTheScriptAndReplacesTheProgram()
+        {
+            string home = Directory.GetCurrentDirectory(), work = Path.Combine(Path.GetTempPath(), "food_update");
+            Directory.CreateDirectory(Path.Combine(work, "tmp"));
+            File.WriteAllText(Path.Combine(work, "tmp", "script.sql"), "UPDATE auth SET updatecheck = '7'; UPDATE auth SET updatecheck = '8' WHERE name = 'staff'");
+            File.WriteAllText(Path.Combine(work, "tmp", "Food_Server.exe"), "new");
+            File.WriteAllText(Path.Combine(work, "Food_Server.exe"), "old");
+            File.WriteAllText(Path.Combine(work, "Replace.txt"), "");
+            Directory.SetCurrentDirectory(work);
+            try
+            {
+                T.Screen().Close();
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(home);
+            }
+            Assert.Equal("new", File.ReadAllText(Path.Combine(work, "Food_Server.exe")));
+            Assert.False(Directory.Exists(Path.Combine(work, "tmp")));
+            Assert.False(File.Exists(Path.Combine(work, "Replace.txt")));
+            var account = T.SignIn(2);
+            Assert.Equal("8,7", string.Join(",", ((DataTable)new MySqlSessionConnection(account)
+                .SqlDataTableExecute("SELECT updatecheck FROM auth ORDER BY name DESC").BindingSource.DataSource).Rows.Cast<DataRow>().Select(r => r[0])));
         }
     }
 }

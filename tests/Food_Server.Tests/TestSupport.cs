@@ -61,7 +61,9 @@ namespace Food_Server.Tests
 
         public static object Get(object o, string field)
         {
-            return o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+            var type = o.GetType();
+            while (type.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance) == null) type = type.BaseType;
+            return type.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
         public static object Call(object o, string method, params object[] args)

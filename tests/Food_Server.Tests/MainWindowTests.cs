@@ -1,0 +1,87 @@
+using System;
+using System.IO.Ports;
+using System.Linq;
+using System.Windows.Forms;
+using Food_Server.Cryptography;
+using Xunit;
+
+namespace Food_Server.Tests
+{
+    public class MainWindowTests
+    {
+        public MainWindowTests()
+        {
+            T.ResetDb();
+        }
+
+        /// <summary>What Program.Main does behind the licence check, for the level's window.</summary>
+        private static Form1 Start(long level)
+        {
+            T.Sql("UPDATE auth SET updatecheck = '1'");
+            var account = T.SignIn(level);
+            typeof(Form1).Assembly.GetType("Food_Server.Program").GetMethod("ResetUpdateCheck", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { "localhost", T.Db, account.Code, account.Index, account.Name });
+            var window = level == 3 ? new frmMain(false) : new Form1(false);
+            window.Show();
+            T.Pump(() => false, 300);
+            return window;
+        }
+
+        private static PrepaidAccountBalance OpenBalanceScreen(Form1 window)
+        {
+            window.MainMenuStrip.Items[0].PerformClick();
+            window.MainMenuStrip.Items[0].PerformClick();
+            T.Pump(() => false, 300);
+            return (PrepaidAccountBalance)window.MdiChildren.Single();
+        }
+
+        private static SerialPort Port(Form1 window)
+        {
+            var ports = (System.Collections.Generic.List<SerialPort>)T.Get(T.Get(window, "cardReader"), "ports");
+            return ports.Single();
+        }
+
+        [Fact]
+        public void AdminWindowHostsTheBalanceScreenAndPassesSingleReaderScans()
+        {
+            using (var reader = new Reader("main"))
+            {
+                T.Config(reader.Path);
+                var window = Start(1);
+                Assert.Equal("식수관리 (관리자PC) - 식당 (AgentCode : AG00101 User : staff)", window.Text);
+                Assert.Equal("0,1", string.Join(",", ((System.Data.DataTable)new WaitingEXE.SQLData.MySqlSessionConnection(T.SignIn(1))
+                    .SqlDataTableExecute("SELECT updatecheck FROM auth ORDER BY name DESC").BindingSource.DataSource).Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
+                var child = OpenBalanceScreen(window);
+                Assert.Equal("카드를 리더기에 스캔해주세요... (MDI 모드)", T.Text(child, "lblStatus"));
+
+                var port = Port(window);
+                reader.Scan(port, "0000000001\r\n");
+                Assert.True(T.Pump(() => T.Text(child, "lblBalanceValue") == "50,000원"));
+                window.Close();
+                Assert.False(port.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void WorkWindowPassesMealReaderScans()
+        {
+            using (var reader = new Reader("lunch"))
+            {
+                T.Config("/nonexistent/reader", meal: "Enabled=true\n점심=" + reader.Path);
+                var window = Start(3);
+                Assert.StartsWith("식수관리 (작업PC) - 식당", window.Text);
+                var child = OpenBalanceScreen(window);
+                reader.Scan(Port(window), "0000000002\n");
+                Assert.True(T.Pump(() => T.Text(child, "lblBalanceValue") == "후불"));
+                window.Close();
+            }
+        }
+
+        [Fact]
+        public void EncryptedTextDecryptsToTheSameText()
+        {
+            var cipher = new AES256Cipher();
+            Assert.Equal("BFEBFBFF000906EA 카드", cipher.Decrypt(cipher.Encrypt("BFEBFBFF000906EA 카드")));
+        }
+    }
+}
