@@ -115,6 +115,7 @@ namespace Food_Server.Tests
         public Reader(string name)
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "food_" + name);
+            RemoveLinks();
             socat = Process.Start(new ProcessStartInfo("bash", "\"" + System.IO.Path.Combine(T.Dir, "virtual-reader.sh") + "\" " + Path) { UseShellExecute = false });
             Assert.True(T.Pump(() => File.Exists(Path) && File.Exists(Path + ".card")));
         }
@@ -138,6 +139,14 @@ namespace Food_Server.Tests
         {
             socat.Kill();
             socat.WaitForExit();
+            RemoveLinks();
+        }
+
+        /// <summary>A killed socat leaves its links behind, pointing at pty numbers that get reused.</summary>
+        private void RemoveLinks()
+        {
+            File.Delete(Path);
+            File.Delete(Path + ".card");
         }
     }
 }
