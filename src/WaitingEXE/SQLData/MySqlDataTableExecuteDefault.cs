@@ -7,7 +7,6 @@ namespace WaitingEXE.SQLData
 	public class MySqlDataTableExecuteDefault : IMySqlDataTableExecute
 	{
 		private readonly MySqlDataAdapter adapter;
-		private readonly MySqlCommandBuilder builder;
 		private readonly DataTable table = new DataTable();
 
 		/// <summary>
@@ -23,7 +22,8 @@ namespace WaitingEXE.SQLData
 			this.adapter = adapter;
 			if (!ReadOnly)
 			{
-				this.builder = new MySqlCommandBuilder(adapter);
+				// 변경 내용을 DB 에 다시 쓰는 INSERT / UPDATE / DELETE 명령 생성
+				new MySqlCommandBuilder(adapter);
 			}
 			this.adapter.Fill(this.table);
 		}
