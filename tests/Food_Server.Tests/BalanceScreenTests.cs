@@ -1,7 +1,4 @@
-using System.Data;
 using System.IO;
-using System.Linq;
-using WaitingEXE.SQLData;
 using System.Drawing;
 using System.IO.Ports;
 using System.Windows.Forms;
@@ -148,9 +145,7 @@ namespace Food_Server.Tests
             Assert.Equal("new", File.ReadAllText(Path.Combine(work, "Food_Server.exe")));
             Assert.False(Directory.Exists(Path.Combine(work, "tmp")));
             Assert.False(File.Exists(Path.Combine(work, "Replace.txt")));
-            var account = T.SignIn(2);
-            Assert.Equal("8,7", string.Join(",", ((DataTable)new MySqlSessionConnection(account)
-                .SqlDataTableExecute("SELECT updatecheck FROM auth ORDER BY name DESC").BindingSource.DataSource).Rows.Cast<DataRow>().Select(r => r[0])));
+            Assert.Equal("8,7", T.Column("SELECT updatecheck FROM auth ORDER BY name DESC"));
         }
     }
 }

@@ -49,8 +49,7 @@ namespace Food_Server.Tests
                 T.Config(reader.Path);
                 var window = Start(1);
                 Assert.Equal("식수관리 (관리자PC) - 식당 (AgentCode : AG00101 User : staff)", window.Text);
-                Assert.Equal("0,1", string.Join(",", ((System.Data.DataTable)new WaitingEXE.SQLData.MySqlSessionConnection(T.SignIn(1))
-                    .SqlDataTableExecute("SELECT updatecheck FROM auth ORDER BY name DESC").BindingSource.DataSource).Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
+                Assert.Equal("0,1", T.Column("SELECT updatecheck FROM auth ORDER BY name DESC"));
                 var child = OpenBalanceScreen(window);
                 Assert.Equal("카드를 리더기에 스캔해주세요... (MDI 모드)", T.Text(child, "lblStatus"));
 

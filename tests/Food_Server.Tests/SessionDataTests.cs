@@ -1,5 +1,4 @@
 using System.Data;
-using System.Linq;
 using WaitingEXE.Session;
 using WaitingEXE.SQLData;
 using Xunit;
@@ -32,8 +31,7 @@ namespace Food_Server.Tests
             var conn = new MySqlSessionConnection(T.SignIn(1));
             var result = conn.SqlDataTableExecute("SELECT c_index, c_name FROM company ORDER BY c_index");
             var table = (DataTable)result.BindingSource.DataSource;
-            string Names() => string.Join(",", ((DataTable)conn.SqlDataTableExecute("SELECT c_name FROM company ORDER BY c_index").BindingSource.DataSource)
-                .Rows.Cast<DataRow>().Select(r => r["c_name"]));
+            string Names() => T.Column("SELECT c_name FROM company ORDER BY c_index");
 
             table.Rows.Add(2, "둘");
             Assert.True(result.HasChanged());

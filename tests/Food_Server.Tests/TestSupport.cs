@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -41,6 +42,13 @@ namespace Food_Server.Tests
                 "('AG001',1,10,'김선불','0000000001',1,'2026-01-02 12:00:00'), ('AG001',1,10,'이후불','0000000002',0,NULL), " +
                 "('AG001',1,10,'박잔액','0000000003',1,NULL), ('AG001',1,10,'최없음','0000000004',1,NULL), ('AG001',1,10,'정헥스','0010597059',1,NULL);" +
                 "INSERT INTO authcard VALUES ('0000000001',50000,12000,'2026-03-04 08:30:00'), ('0000000003',0,0,NULL), ('0010597059',10000,0,NULL)");
+        }
+
+        /// <summary>The first column of a query's rows, joined with commas.</summary>
+        public static string Column(string sql)
+        {
+            var result = new WaitingEXE.SQLData.MySqlSessionConnection(SessionCenter.Shared.Account).SqlDataTableExecute(sql);
+            return string.Join(",", ((System.Data.DataTable)result.BindingSource.DataSource).Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
         }
 
         public static SessionAccount SignIn(long level)
