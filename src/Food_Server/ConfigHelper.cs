@@ -41,32 +41,42 @@ namespace Food_Server
         {
             if (!File.Exists(IniFilePath)) return defaultValue;
 
-            string current = null;
-            foreach (string raw in File.ReadAllLines(IniFilePath))
-            {
-                string line = raw.Trim();
-                if (line.StartsWith("[") && line.EndsWith("]"))
-                {
-                    current = line.Substring(1, line.Length - 2).Trim();
-                }
-                else if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase) && line.Contains("="))
-                {
-                    int eq = line.IndexOf('=');
-                    if (string.Equals(line.Substring(0, eq).Trim(), key, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return line.Substring(eq + 1).Trim();
-                    }
-                }
-            }
-            return defaultValue;
+            string[] lines = File.ReadAllLines(IniFilePath);
+            int sectionEnd;
+            int index = FindKey(lines, section, key, out sectionEnd);
+            return index < 0 ? defaultValue : lines[index].Substring(lines[index].IndexOf('=') + 1).Trim();
         }
 
         /// <summary>한 항목만 바꾸고 나머지 항목은 그대로 둔다</summary>
         public static void WriteValue(string section, string key, string value)
         {
             List<string> lines = File.Exists(IniFilePath) ? new List<string>(File.ReadAllLines(IniFilePath)) : new List<string>();
+            int sectionEnd;
+            int index = FindKey(lines, section, key, out sectionEnd);
+
+            if (index >= 0)
+            {
+                lines[index] = key + "=" + value;
+            }
+            else
+            {
+                if (sectionEnd < 0)
+                {
+                    lines.Add("[" + section + "]");
+                    sectionEnd = lines.Count - 1;
+                }
+                lines.Insert(sectionEnd + 1, key + "=" + value);
+            }
+            File.WriteAllLines(IniFilePath, lines);
+        }
+
+        /// <summary>
+        /// [section]의 key 줄 번호 (없으면 -1). sectionEnd : 그 섹션의 마지막 빈 줄 아닌 줄 (섹션이 없으면 -1)
+        /// </summary>
+        private static int FindKey(IList<string> lines, string section, string key, out int sectionEnd)
+        {
             string current = null;
-            int sectionEnd = -1;
+            sectionEnd = -1;
 
             for (int i = 0; i < lines.Count; i++)
             {
@@ -80,9 +90,7 @@ namespace Food_Server
                     int eq = line.IndexOf('=');
                     if (eq > 0 && string.Equals(line.Substring(0, eq).Trim(), key, StringComparison.OrdinalIgnoreCase))
                     {
-                        lines[i] = key + "=" + value;
-                        File.WriteAllLines(IniFilePath, lines);
-                        return;
+                        return i;
                     }
                 }
                 if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase) && line.Length > 0)
@@ -90,14 +98,7 @@ namespace Food_Server
                     sectionEnd = i;
                 }
             }
-
-            if (sectionEnd < 0)
-            {
-                lines.Add("[" + section + "]");
-                sectionEnd = lines.Count - 1;
-            }
-            lines.Insert(sectionEnd + 1, key + "=" + value);
-            File.WriteAllLines(IniFilePath, lines);
+            return -1;
         }
 
         public static string GetPortName()
