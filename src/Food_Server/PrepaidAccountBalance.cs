@@ -109,7 +109,7 @@ namespace Food_Server
         {
             // InitializeUI must run after InitializeComponent because it sizes every control from
             // the 1024x768 ClientSize set there. InitializeNetworkTimer must run last because its
-            // first check can touch lblNetworkWarning and lblStatus.
+            // checks touch lblNetworkWarning and lblStatus.
             InitializeComponent();
             InitializeUI();
             InitializeDebounceTimer();
@@ -131,8 +131,8 @@ namespace Food_Server
             networkCheckTimer.Tick += NetworkCheckTimer_Tick;
             networkCheckTimer.Start();
 
-            // 초기 상태 체크
-            CheckNetworkStatus();
+            // 초기 상태 체크 (Load 에서: 결과를 Invoke 로 UI 스레드에 넘기려면 창 핸들이 있어야 한다)
+            this.Load += (s, e) => CheckNetworkStatus();
         }
 
         private void NetworkCheckTimer_Tick(object sender, EventArgs e)
@@ -479,13 +479,14 @@ namespace Food_Server
                 this.Location = new Point(0, 0);
 
                 MySqlSessionConnection conn = new MySqlSessionConnection(account);
+                bool updateApplied = true;
                 // Pending update work is applied when the updated flag is set, or when a tmp
                 // folder exists next to the working directory. Either way it waits first, and the
                 // wait blocks the UI thread.
                 if (mUpdated)
                 {
                     Thread.Sleep(800);
-                    PrepareForProgressUpdater(conn.Connection);
+                    updateApplied = PrepareForProgressUpdater(conn.Connection);
                 }
                 else
                 {
@@ -493,13 +494,14 @@ namespace Food_Server
                     if (cDirInf.Exists)
                     {
                         Thread.Sleep(1600);
-                        PrepareForProgressUpdater(conn.Connection);
+                        updateApplied = PrepareForProgressUpdater(conn.Connection);
                     }
                 }
 
                 // This must come after PrepareForProgressUpdater, because it deletes the tmp
-                // folder that holds the script and the new executable.
-                CleanupTempFiles();
+                // folder that holds the script and the new executable. After a failed script tmp
+                // stays, so the update runs again on the next start.
+                if (updateApplied) CleanupTempFiles();
 
                 // The revision number shown in the title is the fourth part of this assembly's
                 // version.
@@ -534,12 +536,12 @@ namespace Food_Server
             ClearCardInfo();
         }
 
-        private void PrepareForProgressUpdater(MySqlConnection connection)
+        private bool PrepareForProgressUpdater(MySqlConnection connection)
         {
             string sciptPath = Path.Combine(Directory.GetCurrentDirectory(), @"tmp\script.sql");
 
-            // The SQL script in tmp runs as a single command. A failure is only logged, and the
-            // connection is always closed again.
+            // The SQL script in tmp runs as a single command. A failure is logged and stops the
+            // update (false), and the connection is always closed again.
             if (new FileInfo(sciptPath).Exists)
             {
                 connection.Open();
@@ -554,6 +556,7 @@ namespace Food_Server
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    return false;
                 }
                 finally
                 {
@@ -583,6 +586,7 @@ namespace Food_Server
                 process.Start();
                 Thread.Sleep(500);
             }
+            return true;
         }
 
         private void CleanupTempFiles()
@@ -1145,6 +1149,8 @@ namespace Food_Server
             }
             catch (Exception ex)
             {
+                // The previous card's rows must not stay under the new card's details.
+                dgvHistory.DataSource = null;
                 Console.WriteLine("[잔액조회] 사용내역 조회 오류: " + ex.Message);
             }
             finally

@@ -133,19 +133,31 @@ namespace Food_Server.Tests
             File.WriteAllText(Path.Combine(work, "tmp", "Food_Server.exe"), "new");
             File.WriteAllText(Path.Combine(work, "Food_Server.exe"), "old");
             File.WriteAllText(Path.Combine(work, "Replace.txt"), "");
-            Directory.SetCurrentDirectory(work);
-            try
+            System.Action start = () =>
             {
-                T.Screen().Close();
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(home);
-            }
+                Directory.SetCurrentDirectory(work);
+                try
+                {
+                    T.Screen().Close();
+                }
+                finally
+                {
+                    Directory.SetCurrentDirectory(home);
+                }
+            };
+            start();
             Assert.Equal("new", File.ReadAllText(Path.Combine(work, "Food_Server.exe")));
             Assert.False(Directory.Exists(Path.Combine(work, "tmp")));
             Assert.False(File.Exists(Path.Combine(work, "Replace.txt")));
             Assert.Equal("8,7", T.Column("SELECT updatecheck FROM auth ORDER BY name DESC"));
+
+            // A script that fails stops the update and keeps tmp for the next start.
+            Directory.CreateDirectory(Path.Combine(work, "tmp"));
+            File.WriteAllText(Path.Combine(work, "tmp", "script.sql"), "UPDATE nosuchtable SET x = 1");
+            File.WriteAllText(Path.Combine(work, "tmp", "Food_Server.exe"), "newer");
+            start();
+            Assert.Equal("new", File.ReadAllText(Path.Combine(work, "Food_Server.exe")));
+            Assert.True(File.Exists(Path.Combine(work, "tmp", "script.sql")));
         }
     }
 }

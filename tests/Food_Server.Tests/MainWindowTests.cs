@@ -81,6 +81,7 @@ namespace Food_Server.Tests
         {
             var cipher = new AES256Cipher();
             Assert.Equal("BFEBFBFF000906EA 카드", cipher.Decrypt(cipher.Encrypt("BFEBFBFF000906EA 카드")));
+            Assert.Throws<FormatException>(() => cipher.Decrypt("not base64"));
         }
     }
 }

@@ -98,7 +98,9 @@ namespace Food_Server.Cryptography
             }
             catch (Exception ex)
             {
+                // 잘못된 Base64 나 손상된 암호문은 null 이 아니라 예외로 호출자에게 알린다.
                 Console.WriteLine(ex.Message);
+                throw;
             }
             finally
             {
