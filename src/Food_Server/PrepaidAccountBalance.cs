@@ -1091,6 +1091,9 @@ namespace Food_Server
             }
             catch (Exception ex)
             {
+                // A failure after another card was shown must not leave that card's balance
+                // beside this card's details.
+                ClearCardInfo();
                 lblStatus.Text = "[오류] 조회 중 오류 발생: " + ex.Message;
                 lblStatus.ForeColor = Color.Red;
                 Console.WriteLine("[잔액조회] 오류: " + ex.Message);

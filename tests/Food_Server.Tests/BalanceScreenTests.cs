@@ -89,6 +89,12 @@ namespace Food_Server.Tests
             Assert.Equal("후불", T.Text(form, "lblBalanceValue"));
             Assert.Equal("후불", T.Text(form, "lblCardTypeValue"));
             Assert.StartsWith("[조회완료] 후불카드 - 이후불", T.Text(form, "lblStatus"));
+
+            T.Scan(form, "0000000001");
+            T.Sql("RENAME TABLE authcard TO authcard_off");
+            T.Scan(form, "0000000003");
+            Assert.StartsWith("[오류] 조회 중 오류 발생", T.Text(form, "lblStatus"));
+            Assert.Equal("", T.Text(form, "lblBalanceValue"));
             form.Close();
         }
 
