@@ -11,13 +11,13 @@ namespace Food_Server
     /// </summary>
     public class Form1 : ConnectionForm
     {
-        private readonly bool enablePrepaidOnly;
+        private readonly bool updated;
         private MealReaderManager cardReader;
         protected string WindowTitle = "식수관리 (관리자PC)";
 
-        public Form1(bool enablePrepaidOnly)
+        public Form1(bool updated)
         {
-            this.enablePrepaidOnly = enablePrepaidOnly;
+            this.updated = updated;
             this.IsMdiContainer = true;
             this.ClientSize = new System.Drawing.Size(1100, 860);
 
@@ -61,7 +61,7 @@ namespace Food_Server
                 opened.Activate();
                 return;
             }
-            new PrepaidAccountBalance(enablePrepaidOnly) { MdiParent = this }.Show();
+            new PrepaidAccountBalance(updated) { MdiParent = this }.Show();
         }
 
         private void CardReader_CardScanned(string mealType, string cardData)

@@ -23,11 +23,11 @@ namespace Food_Server
 
             if (args.Length != 13)
             {
-                var yy = MessageBox.Show("DATABASE초기화\n \n진행하시겠습니까?", Application.ProductName, MessageBoxButtons.YesNo);
-                if (yy == DialogResult.Yes)
+                var answer = MessageBox.Show("DATABASE초기화\n \n진행하시겠습니까?", Application.ProductName, MessageBoxButtons.YesNo);
+                if (answer == DialogResult.Yes)
                 {
-                    var xx = Microsoft.VisualBasic.Interaction.InputBox("Input Password", Application.ProductName, "");
-                    if (xx == "YOUR_ADMIN_PASSWORD")
+                    var password = Microsoft.VisualBasic.Interaction.InputBox("Input Password", Application.ProductName, "");
+                    if (password == "YOUR_ADMIN_PASSWORD")
                     {
                         MessageBox.Show(string.Format("로그인실패사유!:[{0}] 종료합니다.", args.Length, Application.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation));
                     }
@@ -40,14 +40,14 @@ namespace Food_Server
                 return;
             }
 
-            string IC000IP000 = String_Extension.Left(args[2], 5);	// code		: Auth Code, Max Length : 5
-            string IC000IP001 = String_Extension.Right(args[2], 2);
+            string code = String_Extension.Left(args[2], 5);	// code		: Auth Code, Max Length : 5
+            string codeindex = String_Extension.Right(args[2], 2);
             /// codeindex	: Auth Index, Max Length : 2
-            bool enablePrepaidOnly = Convert.ToBoolean(args[5]);
+            bool updated = Convert.ToBoolean(args[5]);
 
             string auto_port = args[6]; // workPc client 자동상판 가능 유무
 
-            SessionAccount session = SessionAuth.Auth(args[0], args[1], args[3], args[4], auto_port, IC000IP000, IC000IP001);
+            SessionAccount session = SessionAuth.Auth(args[0], args[1], args[3], args[4], auto_port, code, codeindex);
             switch (session.State)
             {
                 case AccountState.NotConnected:
@@ -68,19 +68,19 @@ namespace Food_Server
                         conn.Close();
 
                         // auth 테이블 updatecheck 초기화 ('0')
-                        ResetUpdateCheck(args[0], args[1], IC000IP000, IC000IP001, args[3]);
+                        ResetUpdateCheck(args[0], args[1], code, codeindex, args[3]);
 
                         if (session.Level == 2)       // 선불금출력
                         {
-                            Application.Run(new PrepaidAccountBalance(enablePrepaidOnly) { StandaloneMode = true });
+                            Application.Run(new PrepaidAccountBalance(updated) { StandaloneMode = true });
                         }
                         else if (session.Level == 3) // 작업PC
                         {
-                            Application.Run(new frmMain(enablePrepaidOnly));
+                            Application.Run(new frmMain(updated));
                         }
                         else // 관리자PC
                         {
-                            Application.Run(new Form1(enablePrepaidOnly));
+                            Application.Run(new Form1(updated));
                         }
                     }
                     else

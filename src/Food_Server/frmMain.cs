@@ -5,7 +5,7 @@ namespace Food_Server
     /// </summary>
     public class frmMain : Form1
     {
-        public frmMain(bool enablePrepaidOnly) : base(enablePrepaidOnly)
+        public frmMain(bool updated) : base(updated)
         {
             this.WindowTitle = "식수관리 (작업PC)";
         }
