@@ -83,13 +83,13 @@ namespace Food_Server
         #endregion
 
         #region Private Fields
-        // 🔥 독립 실행 모드 플래그
+        // 독립 실행 모드 플래그
         private bool isStandaloneMode = false;
 
         private bool mUpdated;
         private ContextMenuStrip contextMenuStrip;
 
-        // 🔥 MDI 자식 폼 모드 플래그
+        // MDI 자식 폼 모드 플래그
         private bool isMdiChildMode = false;
         #endregion
 
@@ -345,7 +345,7 @@ namespace Food_Server
             lblMemberNameValue = CreateInfoLabel("", firstCol2X, row2Y, valueWidth, 35, valueFont, Color.Cyan);
             lblBalanceLabel = CreateInfoLabel("잔      액 :", secondCol1X, row2Y, labelWidth, 35, labelFont, Color.White);
             lblBalanceValue = CreateInfoLabel("", secondCol2X, row2Y, valueWidth, 35,
-                new Font("맑은 고딕", 14F, FontStyle.Bold), Color.Yellow);
+                valueFont, Color.Yellow);
             panelInfo.Controls.AddRange(new Control[] {
                 lblMemberNameLabel, lblMemberNameValue, lblBalanceLabel, lblBalanceValue
             });
@@ -465,7 +465,7 @@ namespace Food_Server
             lblAgentInfo.Text = account.Company + " / " + account.Name;
             this.Text = "선불카드 잔액조회 - " + account.Company;
 
-            // 🔥 MDI 자식 폼 여부 먼저 확인
+            // MDI 자식 폼 여부 먼저 확인
             isMdiChildMode = (this.MdiParent != null);
 
             // StandaloneMode must be set before the form is shown, because it is read only here
@@ -510,7 +510,7 @@ namespace Food_Server
                                          account.Company, account.Code, account.Index, account.Name, nRevNo);
             }
 
-            // 🔥 MDI 모드에서는 카드리더 초기화 건너뛰기
+            // MDI 모드에서는 카드리더 초기화 건너뛰기
             if (!isMdiChildMode)
             {
                 // Meal-type mode uses MealReaderManager instead of the single serial port. The two
@@ -538,11 +538,11 @@ namespace Food_Server
 
         private bool PrepareForProgressUpdater(MySqlConnection connection)
         {
-            string sciptPath = Path.Combine(Directory.GetCurrentDirectory(), @"tmp\script.sql");
+            string scriptPath = Path.Combine(Directory.GetCurrentDirectory(), @"tmp\script.sql");
 
             // The SQL script in tmp runs as a single command. A failure is logged and stops the
             // update (false), and the connection is always closed again.
-            if (new FileInfo(sciptPath).Exists)
+            if (new FileInfo(scriptPath).Exists)
             {
                 connection.Open();
                 try
@@ -550,7 +550,7 @@ namespace Food_Server
                     new MySqlCommand()
                     {
                         Connection = connection,
-                        CommandText = File.ReadAllText(sciptPath)
+                        CommandText = File.ReadAllText(scriptPath)
                     }.ExecuteNonQuery();
                 }
                 catch (Exception e)
@@ -582,7 +582,7 @@ namespace Food_Server
                 process.StartInfo.FileName = "cmd.exe";
                 // "/K" leaves the cmd window open after script.bat finishes. The batch file is run
                 // relative to the current directory.
-                process.StartInfo.Arguments = string.Format(@"/K .\tmp\script.bat");
+                process.StartInfo.Arguments = @"/K .\tmp\script.bat";
                 process.Start();
                 Thread.Sleep(500);
             }
@@ -707,7 +707,7 @@ namespace Food_Server
                     // Each pass takes one complete line ending in '\n' off the front of the
                     // buffer. A trailing fragment with no '\n' yet stays buffered until the rest
                     // of it arrives in a later DataReceived call.
-                    while ((newlineIndex = combined.IndexOfAny(new char[] { '\n' })) >= 0)
+                    while ((newlineIndex = combined.IndexOf('\n')) >= 0)
                     {
                         // The '\r' is trimmed as well, so readers that end lines with "\r\n" and
                         // readers that end them with "\n" give the same card string.
