@@ -204,7 +204,6 @@ namespace Food_Server
 
         protected void EnabledUserAuthority()
         {
-            _ = WaitingEXE.Session.SessionCenter.Shared.Account;
             var level = WaitingEXE.Session.SessionCenter.Shared.Account.Level;
             this.EnabledUserAuthority(this.Controls, level);
         }
@@ -299,7 +298,7 @@ namespace Food_Server
             base.Dispose(disposing);
         }
 
-        #region 코드`
+        #region 코드
         private System.ComponentModel.IContainer components = null;
 
         private void InitializeComponent()
