@@ -10,11 +10,11 @@ namespace Food_Server.Tests
     {
         public BalanceScreenTests()
         {
-            T.ResetDb();
-            T.SignIn(2);
-            T.Config("/nonexistent/reader");
+            TestSupport.ResetDb();
+            TestSupport.SignIn(2);
+            TestSupport.Config("/nonexistent/reader");
             for (int i = 0; i < 35; i++)
-                T.Sql("INSERT INTO foodsales (code, membercard, usedtime, mealtype) VALUES ('AG001', '0000000001', NOW() - INTERVAL @p0 HOUR, '점심')", i);
+                TestSupport.Sql("INSERT INTO foodsales (code, membercard, usedtime, mealtype) VALUES ('AG001', '0000000001', NOW() - INTERVAL @p0 HOUR, '점심')", i);
         }
 
         [Fact]
@@ -22,28 +22,28 @@ namespace Food_Server.Tests
         {
             using (var reader = new Reader("single"))
             {
-                T.Config(reader.Path);
-                var form = T.Screen();
+                TestSupport.Config(reader.Path);
+                var form = TestSupport.Screen();
                 Assert.Contains("AgentCode : AG00101 User : staff", form.Text);
-                var port = (SerialPort)T.Get(form, "serialPort");
+                var port = (SerialPort)TestSupport.Get(form, "serialPort");
                 Assert.True(port.IsOpen);
 
                 reader.Scan(port, "0000000001\r\n");
-                Assert.True(T.Pump(() => T.Text(form, "lblBalanceValue") == "50,000원"));
-                Assert.Equal("0000000001", T.Text(form, "lblCardNumberValue"));
-                Assert.Equal("김선불", T.Text(form, "lblMemberNameValue"));
-                Assert.Equal("한빛전자", T.Text(form, "lblCompanyValue"));
-                Assert.Equal("생산팀", T.Text(form, "lblTeamValue"));
-                Assert.Equal("선불", T.Text(form, "lblCardTypeValue"));
-                Assert.Equal("12,000원", T.Text(form, "lblUsedValue"));
-                Assert.Contains("08:30", T.Text(form, "lblLastUsedValue"));
-                Assert.Equal(30, ((DataGridView)T.Get(form, "dgvHistory")).Rows.Count);
+                Assert.True(TestSupport.Pump(() => TestSupport.Text(form, "lblBalanceValue") == "50,000원"));
+                Assert.Equal("0000000001", TestSupport.Text(form, "lblCardNumberValue"));
+                Assert.Equal("김선불", TestSupport.Text(form, "lblMemberNameValue"));
+                Assert.Equal("한빛전자", TestSupport.Text(form, "lblCompanyValue"));
+                Assert.Equal("생산팀", TestSupport.Text(form, "lblTeamValue"));
+                Assert.Equal("선불", TestSupport.Text(form, "lblCardTypeValue"));
+                Assert.Equal("12,000원", TestSupport.Text(form, "lblUsedValue"));
+                Assert.Contains("08:30", TestSupport.Text(form, "lblLastUsedValue"));
+                Assert.Equal(30, ((DataGridView)TestSupport.Get(form, "dgvHistory")).Rows.Count);
 
-                T.Config(reader.Path, "HEX");
+                TestSupport.Config(reader.Path, "HEX");
                 reader.Scan(port, "00:A1:B2:C3\n");
-                Assert.True(T.Pump(() => T.Text(form, "lblMemberNameValue") == "정헥스"));
-                Assert.Equal("0010597059", T.Text(form, "lblCardNumberValue"));
-                Assert.Null(((DataGridView)T.Get(form, "dgvHistory")).DataSource);
+                Assert.True(TestSupport.Pump(() => TestSupport.Text(form, "lblMemberNameValue") == "정헥스"));
+                Assert.Equal("0010597059", TestSupport.Text(form, "lblCardNumberValue"));
+                Assert.Null(((DataGridView)TestSupport.Get(form, "dgvHistory")).DataSource);
                 form.Close();
                 Assert.False(port.IsOpen);
             }
@@ -52,81 +52,81 @@ namespace Food_Server.Tests
         [Fact]
         public void HexReaderKeepsShortLinesAndTheLastEightDigits()
         {
-            Assert.Equal("ABC", T.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "ABC", "hex"));
-            Assert.Equal("4294967295", T.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "12 FF FF FF FF", "hex"));
-            Assert.Equal("12 FF", T.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "12 FF", "DEFAULT"));
+            Assert.Equal("ABC", TestSupport.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "ABC", "hex"));
+            Assert.Equal("4294967295", TestSupport.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "12 FF FF FF FF", "hex"));
+            Assert.Equal("12 FF", TestSupport.Call(typeof(PrepaidAccountBalance), "NormalizeCardInputForReader", "12 FF", "DEFAULT"));
         }
 
         [Fact]
         public void BalanceColourBands()
         {
-            var form = T.Screen();
-            T.Scan(form, "0000000003");
-            Assert.Equal("0원", T.Text(form, "lblBalanceValue"));
-            Assert.Equal(Color.Red, ((Label)T.Get(form, "lblBalanceValue")).ForeColor);
-            T.Sql("UPDATE authcard SET accountbalance = 9999 WHERE membercard = '0000000001'");
-            T.Scan(form, "0000000001");
-            Assert.Equal(Color.Orange, ((Label)T.Get(form, "lblBalanceValue")).ForeColor);
-            T.Scan(form, "0010597059");
-            Assert.Equal("10,000원", T.Text(form, "lblBalanceValue"));
-            Assert.Equal(Color.Yellow, ((Label)T.Get(form, "lblBalanceValue")).ForeColor);
+            var form = TestSupport.Screen();
+            TestSupport.Scan(form, "0000000003");
+            Assert.Equal("0원", TestSupport.Text(form, "lblBalanceValue"));
+            Assert.Equal(Color.Red, ((Label)TestSupport.Get(form, "lblBalanceValue")).ForeColor);
+            TestSupport.Sql("UPDATE authcard SET accountbalance = 9999 WHERE membercard = '0000000001'");
+            TestSupport.Scan(form, "0000000001");
+            Assert.Equal(Color.Orange, ((Label)TestSupport.Get(form, "lblBalanceValue")).ForeColor);
+            TestSupport.Scan(form, "0010597059");
+            Assert.Equal("10,000원", TestSupport.Text(form, "lblBalanceValue"));
+            Assert.Equal(Color.Yellow, ((Label)TestSupport.Get(form, "lblBalanceValue")).ForeColor);
             form.Close();
         }
 
         [Fact]
         public void CardsWithoutABalance()
         {
-            var form = T.Scan(T.Screen(), "9999999999");
-            Assert.StartsWith("[미등록]", T.Text(form, "lblStatus"));
-            Assert.Equal("9999999999", T.Text(form, "lblCardNumberValue"));
-            Assert.Equal("", T.Text(form, "lblMemberNameValue"));
+            var form = TestSupport.Scan(TestSupport.Screen(), "9999999999");
+            Assert.StartsWith("[미등록]", TestSupport.Text(form, "lblStatus"));
+            Assert.Equal("9999999999", TestSupport.Text(form, "lblCardNumberValue"));
+            Assert.Equal("", TestSupport.Text(form, "lblMemberNameValue"));
 
-            T.Scan(form, "0000000004");
-            Assert.Equal("조회불가", T.Text(form, "lblBalanceValue"));
-            Assert.StartsWith("[오류] authcard", T.Text(form, "lblStatus"));
+            TestSupport.Scan(form, "0000000004");
+            Assert.Equal("조회불가", TestSupport.Text(form, "lblBalanceValue"));
+            Assert.StartsWith("[오류] authcard", TestSupport.Text(form, "lblStatus"));
 
-            T.Scan(form, "0000000002");
-            Assert.Equal("후불", T.Text(form, "lblBalanceValue"));
-            Assert.Equal("후불", T.Text(form, "lblCardTypeValue"));
-            Assert.StartsWith("[조회완료] 후불카드 - 이후불", T.Text(form, "lblStatus"));
+            TestSupport.Scan(form, "0000000002");
+            Assert.Equal("후불", TestSupport.Text(form, "lblBalanceValue"));
+            Assert.Equal("후불", TestSupport.Text(form, "lblCardTypeValue"));
+            Assert.StartsWith("[조회완료] 후불카드 - 이후불", TestSupport.Text(form, "lblStatus"));
 
-            T.Scan(form, "0000000001");
-            T.Sql("RENAME TABLE authcard TO authcard_off");
-            T.Scan(form, "0000000003");
-            Assert.StartsWith("[오류] 조회 중 오류 발생", T.Text(form, "lblStatus"));
-            Assert.Equal("", T.Text(form, "lblBalanceValue"));
+            TestSupport.Scan(form, "0000000001");
+            TestSupport.Sql("RENAME TABLE authcard TO authcard_off");
+            TestSupport.Scan(form, "0000000003");
+            Assert.StartsWith("[오류] 조회 중 오류 발생", TestSupport.Text(form, "lblStatus"));
+            Assert.Equal("", TestSupport.Text(form, "lblBalanceValue"));
             form.Close();
         }
 
         [Fact]
         public void SameCardWithinThreeSecondsIsIgnoredAndDetailsClearAfterTen()
         {
-            var form = T.Scan(T.Scan(T.Screen(), "0000000001"), "0000000001");
-            Assert.StartsWith("[중복방지]", T.Text(form, "lblStatus"));
-            Assert.True(T.Pump(() => T.Text(form, "lblStatus").StartsWith("[처리완료]"), 4000));
-            Assert.Equal("김선불", T.Text(form, "lblMemberNameValue"));
-            T.Scan(form, "0000000001");
-            Assert.StartsWith("[조회완료]", T.Text(form, "lblStatus"));
-            Assert.True(T.Pump(() => T.Text(form, "lblCardNumberValue") == "", 11000));
-            Assert.Equal("카드를 리더기에 스캔해주세요...", T.Text(form, "lblStatus"));
+            var form = TestSupport.Scan(TestSupport.Scan(TestSupport.Screen(), "0000000001"), "0000000001");
+            Assert.StartsWith("[중복방지]", TestSupport.Text(form, "lblStatus"));
+            Assert.True(TestSupport.Pump(() => TestSupport.Text(form, "lblStatus").StartsWith("[처리완료]"), 4000));
+            Assert.Equal("김선불", TestSupport.Text(form, "lblMemberNameValue"));
+            TestSupport.Scan(form, "0000000001");
+            Assert.StartsWith("[조회완료]", TestSupport.Text(form, "lblStatus"));
+            Assert.True(TestSupport.Pump(() => TestSupport.Text(form, "lblCardNumberValue") == "", 11000));
+            Assert.Equal("카드를 리더기에 스캔해주세요...", TestSupport.Text(form, "lblStatus"));
             form.Close();
         }
 
         [Fact]
         public void OfflineScreenWarnsAndIgnoresScansUntilTheTargetAnswers()
         {
-            T.Config("/nonexistent/reader", targetIP: "fe80::1%999");
-            var form = T.Screen();
-            T.Call(form, "NetworkCheckTimer_Tick", null, null);
-            Assert.True(T.Pump(() => T.Text(form, "lblStatus") == "인터넷상태가 불안정합니다. 조회불가"));
-            Assert.True(((Label)T.Get(form, "lblNetworkWarning")).Visible);
-            T.Scan(form, "0000000001");
-            Assert.Equal("", T.Text(form, "lblCardNumberValue"));
+            TestSupport.Config("/nonexistent/reader", targetIP: "fe80::1%999");
+            var form = TestSupport.Screen();
+            TestSupport.Call(form, "NetworkCheckTimer_Tick", null, null);
+            Assert.True(TestSupport.Pump(() => TestSupport.Text(form, "lblStatus") == "인터넷상태가 불안정합니다. 조회불가"));
+            Assert.True(((Label)TestSupport.Get(form, "lblNetworkWarning")).Visible);
+            TestSupport.Scan(form, "0000000001");
+            Assert.Equal("", TestSupport.Text(form, "lblCardNumberValue"));
 
             typeof(PrepaidAccountBalance).GetField("targetIP", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, "127.0.0.1");
-            T.Call(form, "CheckNetworkStatus");
-            Assert.True(T.Pump(() => T.Text(form, "lblStatus") == "카드를 리더기에 스캔해주세요..."));
-            Assert.False(((Label)T.Get(form, "lblNetworkWarning")).Visible);
+            TestSupport.Call(form, "CheckNetworkStatus");
+            Assert.True(TestSupport.Pump(() => TestSupport.Text(form, "lblStatus") == "카드를 리더기에 스캔해주세요..."));
+            Assert.False(((Label)TestSupport.Get(form, "lblNetworkWarning")).Visible);
             form.Close();
         }
 
@@ -144,7 +144,7 @@ namespace Food_Server.Tests
                 Directory.SetCurrentDirectory(work);
                 try
                 {
-                    T.Screen().Close();
+                    TestSupport.Screen().Close();
                 }
                 finally
                 {
@@ -155,7 +155,7 @@ namespace Food_Server.Tests
             Assert.Equal("new", File.ReadAllText(Path.Combine(work, "Food_Server.exe")));
             Assert.False(Directory.Exists(Path.Combine(work, "tmp")));
             Assert.False(File.Exists(Path.Combine(work, "Replace.txt")));
-            Assert.Equal("8,7", T.Column("SELECT updatecheck FROM auth ORDER BY name DESC"));
+            Assert.Equal("8,7", TestSupport.Column("SELECT updatecheck FROM auth ORDER BY name DESC"));
 
             // A script that fails stops the update and keeps tmp for the next start.
             Directory.CreateDirectory(Path.Combine(work, "tmp"));

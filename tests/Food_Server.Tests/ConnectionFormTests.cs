@@ -41,14 +41,14 @@ namespace Food_Server.Tests
 
         public ConnectionFormTests()
         {
-            T.ResetDb();
-            T.Sql("INSERT INTO company VALUES (2, '두번째')");
+            TestSupport.ResetDb();
+            TestSupport.Sql("INSERT INTO company VALUES (2, '두번째')");
         }
 
         [Fact]
         public void QueryIsBoundAndReadBackThroughCurrent()
         {
-            T.SignIn(1);
+            TestSupport.SignIn(1);
             var screen = new CompanyScreen();
             screen.Show();
             screen.BindingSourceExecuteQuery("SELECT c_index, c_name FROM company ORDER BY c_index");
@@ -63,7 +63,7 @@ namespace Food_Server.Tests
         [Fact]
         public void InsertAndReloadInsideATransaction()
         {
-            T.SignIn(1);
+            TestSupport.SignIn(1);
             var screen = new CompanyScreen();
             screen.BindingSourceExecuteQuery("SELECT c_index, c_name FROM company");
             var transaction = screen.BeginTransaction();
@@ -80,7 +80,7 @@ namespace Food_Server.Tests
         [Fact]
         public void ControlsAreClearedCheckedAndEnabledByPermissionBits()
         {
-            T.SignIn(7);
+            TestSupport.SignIn(7);
             var screen = new CompanyScreen();
             screen.NameBox.Text = "x";
             screen.ClearControl(screen);

@@ -11,19 +11,19 @@ namespace Food_Server.Tests
     {
         public MainWindowTests()
         {
-            T.ResetDb();
+            TestSupport.ResetDb();
         }
 
         /// <summary>What Program.Main does behind the licence check, for the level's window.</summary>
         private static Form1 Start(long level)
         {
-            T.Sql("UPDATE auth SET updatecheck = '1'");
-            var account = T.SignIn(level);
+            TestSupport.Sql("UPDATE auth SET updatecheck = '1'");
+            var account = TestSupport.SignIn(level);
             typeof(Form1).Assembly.GetType("Food_Server.Program").GetMethod("ResetUpdateCheck", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
-                .Invoke(null, new object[] { "localhost", T.Db, account.Code, account.Index, account.Name });
+                .Invoke(null, new object[] { "localhost", TestSupport.Db, account.Code, account.Index, account.Name });
             var window = level == 3 ? new frmMain(false) : new Form1(false);
             window.Show();
-            T.Pump(() => false, 300);
+            TestSupport.Pump(() => false, 300);
             return window;
         }
 
@@ -31,13 +31,13 @@ namespace Food_Server.Tests
         {
             window.MainMenuStrip.Items[0].PerformClick();
             window.MainMenuStrip.Items[0].PerformClick();
-            T.Pump(() => false, 300);
+            TestSupport.Pump(() => false, 300);
             return (PrepaidAccountBalance)window.MdiChildren.Single();
         }
 
         private static SerialPort Port(Form1 window)
         {
-            var ports = (System.Collections.Generic.List<SerialPort>)T.Get(T.Get(window, "cardReader"), "ports");
+            var ports = (System.Collections.Generic.List<SerialPort>)TestSupport.Get(TestSupport.Get(window, "cardReader"), "ports");
             return ports.Single();
         }
 
@@ -46,16 +46,16 @@ namespace Food_Server.Tests
         {
             using (var reader = new Reader("main"))
             {
-                T.Config(reader.Path);
+                TestSupport.Config(reader.Path);
                 var window = Start(1);
                 Assert.Equal("식수관리 (관리자PC) - 식당 (AgentCode : AG00101 User : staff)", window.Text);
-                Assert.Equal("0,1", T.Column("SELECT updatecheck FROM auth ORDER BY name DESC"));
+                Assert.Equal("0,1", TestSupport.Column("SELECT updatecheck FROM auth ORDER BY name DESC"));
                 var child = OpenBalanceScreen(window);
-                Assert.Equal("카드를 리더기에 스캔해주세요... (MDI 모드)", T.Text(child, "lblStatus"));
+                Assert.Equal("카드를 리더기에 스캔해주세요... (MDI 모드)", TestSupport.Text(child, "lblStatus"));
 
                 var port = Port(window);
                 reader.Scan(port, "0000000001\r\n");
-                Assert.True(T.Pump(() => T.Text(child, "lblBalanceValue") == "50,000원"));
+                Assert.True(TestSupport.Pump(() => TestSupport.Text(child, "lblBalanceValue") == "50,000원"));
                 window.Close();
                 Assert.False(port.IsOpen);
             }
@@ -66,12 +66,12 @@ namespace Food_Server.Tests
         {
             using (var reader = new Reader("lunch"))
             {
-                T.Config("/nonexistent/reader", meal: "Enabled=true\n점심=" + reader.Path);
+                TestSupport.Config("/nonexistent/reader", meal: "Enabled=true\n점심=" + reader.Path);
                 var window = Start(3);
                 Assert.StartsWith("식수관리 (작업PC) - 식당", window.Text);
                 var child = OpenBalanceScreen(window);
                 reader.Scan(Port(window), "0000000002\n");
-                Assert.True(T.Pump(() => T.Text(child, "lblBalanceValue") == "후불"));
+                Assert.True(TestSupport.Pump(() => TestSupport.Text(child, "lblBalanceValue") == "후불"));
                 window.Close();
             }
         }

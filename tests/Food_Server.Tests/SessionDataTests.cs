@@ -9,29 +9,29 @@ namespace Food_Server.Tests
     {
         public SessionDataTests()
         {
-            T.ResetDb();
+            TestSupport.ResetDb();
         }
 
         [Fact]
         public void SignInReportsAvailableExpiredAndNotConnected()
         {
-            var account = SessionAuth.Auth("localhost", T.Db, "staff", "pw", "0", "AG001", "01");
+            var account = SessionAuth.Auth("localhost", TestSupport.Db, "staff", "pw", "0", "AG001", "01");
             Assert.Equal(AccountState.Available, account.State);
             Assert.Equal(2, account.Level);
             Assert.Equal("식당", account.Company);
 
-            Assert.Equal(AccountState.Expired, SessionAuth.Auth("localhost", T.Db, "old", "pw", "0", "AG001", "02").State);
-            Assert.Equal(AccountState.NotConnected, SessionAuth.Auth("localhost", T.Db, "staff", "wrong", "0", "AG001", "01").State);
-            Assert.Equal(AccountState.NotConnected, SessionAuth.Auth("127.0.0.2", T.Db, "staff", "pw", "0", "AG001", "01").State);
+            Assert.Equal(AccountState.Expired, SessionAuth.Auth("localhost", TestSupport.Db, "old", "pw", "0", "AG001", "02").State);
+            Assert.Equal(AccountState.NotConnected, SessionAuth.Auth("localhost", TestSupport.Db, "staff", "wrong", "0", "AG001", "01").State);
+            Assert.Equal(AccountState.NotConnected, SessionAuth.Auth("127.0.0.2", TestSupport.Db, "staff", "pw", "0", "AG001", "01").State);
         }
 
         [Fact]
         public void QueryResultIsWrittenBack()
         {
-            var conn = new MySqlSessionConnection(T.SignIn(1));
+            var conn = new MySqlSessionConnection(TestSupport.SignIn(1));
             var result = conn.SqlDataTableExecute("SELECT c_index, c_name FROM company ORDER BY c_index");
             var table = (DataTable)result.BindingSource.DataSource;
-            string Names() => T.Column("SELECT c_name FROM company ORDER BY c_index");
+            string Names() => TestSupport.Column("SELECT c_name FROM company ORDER BY c_index");
 
             table.Rows.Add(2, "둘");
             Assert.True(result.HasChanged());
@@ -49,7 +49,7 @@ namespace Food_Server.Tests
             Assert.Equal(1, result.Delete(1, true, null));
             Assert.Equal("한빛전자", Names());
 
-            T.Sql("INSERT INTO company VALUES (5, '밖')");
+            TestSupport.Sql("INSERT INTO company VALUES (5, '밖')");
             result.ReloadData();
             Assert.Equal(2, result.BindingSource.Count);
 

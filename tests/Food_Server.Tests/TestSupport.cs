@@ -15,7 +15,7 @@ using Xunit;
 namespace Food_Server.Tests
 {
     /// <summary>MariaDB on localhost, config.ini, the virtual card reader and the UI pump.</summary>
-    static class T
+    static class TestSupport
     {
         public const string Db = "food_test";
         public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -124,8 +124,8 @@ namespace Food_Server.Tests
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "food_" + name);
             RemoveLinks();
-            socat = Process.Start(new ProcessStartInfo("bash", "\"" + System.IO.Path.Combine(T.Dir, "virtual-reader.sh") + "\" " + Path) { UseShellExecute = false });
-            Assert.True(T.Pump(() => File.Exists(Path) && File.Exists(Path + ".card")));
+            socat = Process.Start(new ProcessStartInfo("bash", "\"" + System.IO.Path.Combine(TestSupport.Dir, "virtual-reader.sh") + "\" " + Path) { UseShellExecute = false });
+            Assert.True(TestSupport.Pump(() => File.Exists(Path) && File.Exists(Path + ".card")));
         }
 
         /// <summary>Writes the card's line to the reader, then raises DataReceived on the program's port
@@ -137,7 +137,7 @@ namespace Food_Server.Tests
                 byte[] bytes = System.Text.Encoding.ASCII.GetBytes(line);
                 card.Write(bytes, 0, bytes.Length);
             }
-            Assert.True(T.Pump(() => port.BytesToRead >= line.Length));
+            Assert.True(TestSupport.Pump(() => port.BytesToRead >= line.Length));
             var args = (SerialDataReceivedEventArgs)Activator.CreateInstance(typeof(SerialDataReceivedEventArgs),
                 BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { SerialData.Chars }, null);
             typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(SerialDataReceivedEventArgs) }, null).Invoke(port, new object[] { args });
