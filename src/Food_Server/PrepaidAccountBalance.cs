@@ -420,10 +420,9 @@ namespace Food_Server
             dgvHistory.RowTemplate.Height = 30;
             dgvHistory.GridColor = Color.FromArgb(60, 60, 80);
 
-            // DoubleBuffered is protected on DataGridView, so reflection is used to switch it on
-            // and reduce flicker when the grid refills.
-            typeof(DataGridView).GetProperty("DoubleBuffered", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(dgvHistory, true, null);
+            // DoubleBuffered is protected on DataGridView, so the helper sets it through reflection
+            // to reduce flicker when the grid refills.
+            DataGridView_DoubleBuffered.DoubleBuffered(dgvHistory, true);
 
             this.Controls.Add(dgvHistory);
 
