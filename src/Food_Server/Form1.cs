@@ -47,8 +47,9 @@ namespace Food_Server
             }
             else
             {
-                string error = cardReader.OpenPort(null, ConfigHelper.GetPortName());
-                Console.WriteLine("[메인] 카드리더 " + ConfigHelper.GetPortName() + " : " + (error ?? "열림"));
+                string portName = ConfigHelper.GetPortName();
+                string error = cardReader.OpenPort(null, portName);
+                Console.WriteLine("[메인] 카드리더 " + portName + " : " + (error ?? "열림"));
             }
         }
 

@@ -90,7 +90,7 @@ namespace Food_Server
                     {
                         string line = combined.Substring(0, newlineIndex + 1).Trim('\r', '\n');
                         combined = combined.Substring(newlineIndex + 1);
-                        string cardData = normalize(line, ConfigHelper.GetReaderType() ?? "DEFAULT");
+                        string cardData = normalize(line, ConfigHelper.GetReaderType());
                         owner.BeginInvoke(new Action(() => CardScanned?.Invoke(mealType, cardData)));
                     }
                     buffer.Clear().Append(combined.Length > 8192 ? "" : combined);
